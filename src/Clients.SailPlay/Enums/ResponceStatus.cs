@@ -1,0 +1,8 @@
+namespace Clients.SailPlay.Enums
+{
+    public enum ResponceStatus
+    {
+        Success,
+        Error
+    }
+}

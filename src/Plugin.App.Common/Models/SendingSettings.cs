@@ -1,0 +1,7 @@
+namespace Plugin.App.Models
+{
+    public sealed class SendingSettings
+    {
+        public bool SkuFromProductId { get; set; }
+    }
+}

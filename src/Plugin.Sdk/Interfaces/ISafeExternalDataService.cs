@@ -1,0 +1,9 @@
+using Resto.Front.Api.Data.Common;
+
+namespace Plugin.Sdk.Interfaces
+{
+    public interface ISafeExternalDataService
+    {
+        string GetExternalData(Order order, string key);
+    }
+}
