@@ -36,7 +36,7 @@ namespace Plugin.Tests
         public void OrderChequeGetsSailPlayBlock()
         {
             var order = AddOrder(Phone, 100, 40, 1, 2, 1);
-            using var plugin = _host.LoadPlugin<SailPlayPlugin>();
+            var plugin = _host.LoadPlugin<SailPlayPlugin>();
 
             Assert.Equal("<left><line /><left>Подробнее о заказе:</left><left>Скидка 10% на Паста</left><np />" +
                          "<left>Подарок: Тирамису</left><line /><left>Подарки:</left><left> Тирамису</left><line />" +
@@ -47,6 +47,8 @@ namespace Plugin.Tests
                          "<pair left=\"Списано бонусов:\" right=\"100\" /><line />" +
                          "<pair left=\"Бонусов (после операции):\" right=\"443\" /></left>",
                 Markup(Cheque(order)).ToString(SaveOptions.DisableFormatting));
+            plugin.Dispose();
+            Assert.Empty(_host.ChequeTaskProcessors);
         }
 
         [Fact]
